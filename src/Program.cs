@@ -23,6 +23,16 @@ app.UseExceptionHandler("/Error");
 app.UseStaticFiles();
 app.UseRouting();
 app.UseSession();
+// The invoice pages are served only with the session flag that LoginModel sets.
+app.Use(async (context, next) =>
+{
+    if (context.Request.Path.StartsWithSegments("/Invoice") && context.Session.GetString("IsAuthenticated") != "true")
+    {
+        context.Response.Redirect("/Login");
+        return;
+    }
+    await next();
+});
 app.MapRazorPages();
 
 app.Run();

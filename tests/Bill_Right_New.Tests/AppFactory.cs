@@ -2,22 +2,24 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 
-// The app reads uploads from its working directory, which is process-wide, so the tests run one
-// at a time in one shared folder.
+// The app writes its debug logs under names made of the time to the second, so the tests run one
+// at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Bill_Right_New.Tests;
 
 /// <summary>
-/// The program as Program.cs joins it, run from a fresh folder, with every outside call answered
-/// by <see cref="Outside"/>.
+/// The program as Program.cs joins it, run from the test's output folder (the reading services load
+/// uploads from the working directory's wwwroot), with every outside call answered by
+/// <see cref="Outside"/>.
 /// </summary>
 public class AppFactory : WebApplicationFactory<Program>
 {
-    public static readonly string Root = Directory.CreateTempSubdirectory("bill_right_tests_").FullName;
+    public static readonly string Root = AppContext.BaseDirectory;
 
     public FakeServices Outside { get; } = new FakeServices();
 
@@ -26,18 +28,24 @@ public class AppFactory : WebApplicationFactory<Program>
         Directory.CreateDirectory(Path.Combine(Root, "wwwroot"));
         Directory.SetCurrentDirectory(Root);
         builder.UseContentRoot(Root);
-        foreach (var key in new[] { "ApiKeys:AzureOcr", "ApiKeys:AzureComputerVision", "ApiKeys:OpenAI", "Supabase:Key" })
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
         {
-            builder.UseSetting(key, "test-key");
-        }
-        builder.UseSetting("ApiKeys:AzureOcrEndpoint", "http://ocr.test");
-        builder.UseSetting("ApiKeys:AzureComputerVisionEndpoint", "http://vision.test");
-        builder.UseSetting("Supabase:Url", "http://table.test");
+            ["ApiKeys:AzureOcr"] = "test-key",
+            ["ApiKeys:AzureOcrEndpoint"] = "http://ocr.test",
+            ["ApiKeys:AzureComputerVision"] = "test-key",
+            ["ApiKeys:AzureComputerVisionEndpoint"] = "http://vision.test",
+            ["ApiKeys:OpenAI"] = "test-key",
+            ["Supabase:Url"] = "http://table.test",
+            ["Supabase:Key"] = "test-key",
+        }));
         builder.ConfigureTestServices(services => services.ConfigureAll<HttpClientFactoryOptions>(options =>
             options.HttpMessageHandlerBuilderActions.Add(handler => handler.PrimaryHandler = Outside)));
     }
 
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    public static Task<HttpResponseMessage> LogIn(HttpClient client) =>
+        PostForm(client, "/Login", "/Login", ("AccessKey", "YOUR_ACCESS_KEY"));
 
     /// <summary>
     /// Posts a form the way the browser does: the page's antiforgery token goes with the fields.
