@@ -69,7 +69,7 @@ namespace Bill_Right_New.Services
                 Console.WriteLine("Retrieved OpenAI API key");
                 
                 // Build OpenAI API request
-                string url = "https://api.openai.com/v1/chat/completions";
+                string url = _secretsManager.GetOpenAIEndpoint().TrimEnd('/') + "/v1/chat/completions";
                 _logger.LogInformation("OpenAI API URL: " + url);
                 Console.WriteLine("OpenAI API URL: " + url);
                 

@@ -128,6 +128,24 @@ namespace Bill_Right_New.Services
             return key;
         }
 
+        /// <summary>
+        /// The chat service's base URL, to which "/v1/chat/completions" is added. Unlike the other
+        /// getters this one does not throw: with no setting the hosted service's URL is used.
+        /// </summary>
+        public string GetOpenAIEndpoint()
+        {
+            // First try the configured ApiKeys section (our new format)
+            string? endpoint = _configuration["ApiKeys:OpenAIEndpoint"];
+
+            // If not found, try alternative formats
+            if (string.IsNullOrEmpty(endpoint))
+            {
+                endpoint = _configuration["OPENAI_ENDPOINT"] ?? _configuration["OpenAI:Endpoint"];
+            }
+
+            return string.IsNullOrEmpty(endpoint) ? "https://api.openai.com" : endpoint;
+        }
+
         public string GetSupabaseUrl()
         {
             // First check the configured Supabase section
