@@ -10,45 +10,30 @@ public static class ImageRead
 {
     private const string Read = "/vision/v3.1/read";
 
-    public static void Map(WebApplication app, string key)
-    {
-        app.MapPost(Read + "/analyze", async (HttpContext context) =>
+    public static void Map(WebApplication app, string key) =>
+        Reader.Map(app, key, Read + "/analyze", Read + "/analyzeResults", Image, pages => new JsonObject
         {
-            if (!Reader.HasKey(context.Request, key)) return Results.Unauthorized();
-            Func<Task<byte[]>> image;
-            if (context.Request.ContentType?.StartsWith("application/json") == true)
+            ["readResults"] = new JsonArray(pages.Select((lines, index) => (JsonNode)new JsonObject
             {
-                var body = await JsonNode.ParseAsync(context.Request.Body);
-                if (body?["url"]?.GetValue<string>() is not string url)
+                ["page"] = index + 1,
+                ["lines"] = new JsonArray(lines.Select(line => (JsonNode)new JsonObject
                 {
-                    return Results.BadRequest(new { error = new { code = "InvalidImageUrl", message = "url is required." } });
-                }
-                image = Reader.FromUrl(context, url);
-            }
-            else
-            {
-                using var buffer = new MemoryStream();
-                await context.Request.Body.CopyToAsync(buffer);
-                var bytes = buffer.ToArray();
-                image = () => Task.FromResult(bytes);
-            }
-            var id = Reader.Start(image, pages => new JsonObject
-            {
-                ["readResults"] = new JsonArray(pages.Select((lines, index) => (JsonNode)new JsonObject
-                {
-                    ["page"] = index + 1,
-                    ["lines"] = new JsonArray(lines.Select(line => (JsonNode)new JsonObject
-                    {
-                        ["text"] = line.Text,
-                        ["boundingBox"] = new JsonArray(line.Left, line.Top, line.Right, line.Top, line.Right, line.Bottom, line.Left, line.Bottom)
-                    }).ToArray())
+                    ["text"] = line.Text,
+                    ["boundingBox"] = new JsonArray(line.Left, line.Top, line.Right, line.Top, line.Right, line.Bottom, line.Left, line.Bottom)
                 }).ToArray())
-            });
-            context.Response.Headers["Operation-Location"] = $"{context.Request.Scheme}://{context.Request.Host}{Read}/analyzeResults/{id}";
-            return Results.StatusCode(StatusCodes.Status202Accepted);
+            }).ToArray())
         });
 
-        app.MapGet(Read + "/analyzeResults/{id}", (HttpContext context, string id) =>
-            Reader.HasKey(context.Request, key) ? Reader.Poll(id) : Results.Unauthorized());
+    private static async Task<Func<Task<byte[]>>?> Image(HttpContext context)
+    {
+        if (context.Request.ContentType?.StartsWith("application/json") == true)
+        {
+            var body = await JsonNode.ParseAsync(context.Request.Body);
+            return body?["url"]?.GetValue<string>() is string url ? Reader.FromUrl(context, url) : null;
+        }
+        using var buffer = new MemoryStream();
+        await context.Request.Body.CopyToAsync(buffer);
+        var bytes = buffer.ToArray();
+        return () => Task.FromResult(bytes);
     }
 }

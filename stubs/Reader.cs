@@ -15,11 +15,35 @@ public static class Reader
     private static readonly ConcurrentDictionary<string, JsonObject> Operations = new();
 
     /// <summary>
+    /// Maps the analyze call at <paramref name="analyze"/>, which takes the document that
+    /// <paramref name="document"/> finds in the request (null: none) and answers 202 with an
+    /// Operation-Location under <paramref name="results"/>, and the poll there.
+    /// </summary>
+    public static void Map(WebApplication app, string key, string analyze, string results,
+        Func<HttpContext, Task<Func<Task<byte[]>>?>> document, Func<List<List<Line>>, JsonObject> result)
+    {
+        app.MapPost(analyze, async (HttpContext context) =>
+        {
+            if (!HasKey(context.Request, key)) return Results.Unauthorized();
+            if (await document(context) is not { } read)
+            {
+                return Results.BadRequest(new { error = new { code = "InvalidRequest", message = "The request holds no document." } });
+            }
+            var id = Start(read, result);
+            context.Response.Headers["Operation-Location"] = $"{context.Request.Scheme}://{context.Request.Host}{results}/{id}";
+            return Results.StatusCode(StatusCodes.Status202Accepted);
+        });
+
+        app.MapGet(results + "/{id}", (HttpContext context, string id) =>
+            HasKey(context.Request, key) ? Poll(id) : Results.Unauthorized());
+    }
+
+    /// <summary>
     /// Starts reading the document and returns the operation id. The operation is "running" until
     /// the read ends, then "succeeded" with what <paramref name="result"/> makes of the pages'
     /// lines, or "failed" with an error.
     /// </summary>
-    public static string Start(Func<Task<byte[]>> document, Func<List<List<Line>>, JsonObject> result)
+    private static string Start(Func<Task<byte[]>> document, Func<List<List<Line>>, JsonObject> result)
     {
         var id = Guid.NewGuid().ToString();
         Operations[id] = new JsonObject { ["status"] = "running" };
@@ -42,11 +66,11 @@ public static class Reader
         return id;
     }
 
-    public static IResult Poll(string id) =>
+    private static IResult Poll(string id) =>
         Operations.TryGetValue(id, out var state) ? Results.Json(state) : Results.NotFound();
 
     /// <summary>Reads the document's text with tesseract, a page at a time.</summary>
-    public static async Task<List<List<Line>>> ReadPages(byte[] document)
+    private static async Task<List<List<Line>>> ReadPages(byte[] document)
     {
         var folder = Directory.CreateTempSubdirectory("stub_read_").FullName;
         try
@@ -111,6 +135,6 @@ public static class Reader
         return () => client.GetByteArrayAsync(url);
     }
 
-    public static bool HasKey(HttpRequest request, string key) =>
+    private static bool HasKey(HttpRequest request, string key) =>
         request.Headers["Ocp-Apim-Subscription-Key"] == key;
 }
