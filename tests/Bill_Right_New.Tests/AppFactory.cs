@@ -35,6 +35,7 @@ public class AppFactory : WebApplicationFactory<Program>
             ["ApiKeys:AzureComputerVision"] = "test-key",
             ["ApiKeys:AzureComputerVisionEndpoint"] = "http://vision.test",
             ["ApiKeys:OpenAI"] = "test-key",
+            ["ApiKeys:OpenAIEndpoint"] = "http://chat.test",
             ["Supabase:Url"] = "http://table.test",
             ["Supabase:Key"] = "test-key",
         }));
@@ -43,6 +44,16 @@ public class AppFactory : WebApplicationFactory<Program>
     }
 
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    public async Task<HttpClient> LoggedIn()
+    {
+        var client = Browser();
+        await LogIn(client);
+        return client;
+    }
+
+    /// <summary>A service as the program's container makes it.</summary>
+    public T Service<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
     public static Task<HttpResponseMessage> LogIn(HttpClient client) =>
         PostForm(client, "/Login", "/Login", ("AccessKey", "YOUR_ACCESS_KEY"));
