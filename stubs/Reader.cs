@@ -51,8 +51,7 @@ public static class Reader
         {
             try
             {
-                var answer = new JsonObject { ["status"] = "succeeded", ["analyzeResult"] = result(await ReadPages(await document())) };
-                Operations[id] = answer;
+                Operations[id] = new JsonObject { ["status"] = "succeeded", ["analyzeResult"] = result(await ReadPages(await document())) };
             }
             catch (Exception ex)
             {

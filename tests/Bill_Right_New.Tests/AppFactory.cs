@@ -63,10 +63,13 @@ public class AppFactory : WebApplicationFactory<Program>
     /// </summary>
     public static async Task<HttpResponseMessage> PostForm(HttpClient client, string formPage, string action, params (string Name, string Value)[] fields)
     {
-        var html = await client.GetStringAsync(formPage);
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = Token(await client.GetStringAsync(formPage));
         var content = new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Name, f.Value))
             .Append(KeyValuePair.Create("__RequestVerificationToken", token)));
         return await client.PostAsync(action, content);
     }
+
+    /// <summary>The antiforgery token of a page's form.</summary>
+    public static string Token(string html) =>
+        Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.RegularExpressions;
 using Bill_Right_New.Models;
 using Bill_Right_New.Services;
 
@@ -16,10 +15,9 @@ public class InvoicePagesTests
 
     private static async Task<HttpResponseMessage> Upload(HttpClient client, string? fileName, byte[] content)
     {
-        var html = await client.GetStringAsync("/Invoice/Upload");
         var form = new MultipartFormDataContent
         {
-            { new StringContent(Regex.Match(html, "__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value), "__RequestVerificationToken" }
+            { new StringContent(AppFactory.Token(await client.GetStringAsync("/Invoice/Upload"))), "__RequestVerificationToken" }
         };
         if (fileName != null)
         {
