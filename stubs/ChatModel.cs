@@ -3,7 +3,6 @@
 // lines, amounts with their currency symbol, item lines) and answers, as choices[0].message.content,
 // one JSON object in the structure that the prompt asks for, holding the fields it found.
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
