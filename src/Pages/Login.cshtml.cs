@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,7 +19,10 @@ namespace Bill_Right_New.Pages
         /// This must match the key in LogoutModel, or logout will not clear the flag.
         /// </summary>
         private const string AccessKeySessionKey = "IsAuthenticated";
-        private const string SecretKey = "YOUR_ACCESS_KEY";
+        /// <summary>
+        /// The access key, from the "AccessKey" setting. With no such setting no key is accepted.
+        /// </summary>
+        private readonly string? _secretKey;
 
         [BindProperty]
         public string? AccessKey { get; set; }
@@ -26,9 +30,10 @@ namespace Bill_Right_New.Pages
         [TempData]
         public string? ErrorMessage { get; set; }
 
-        public LoginModel(ILogger<LoginModel> logger)
+        public LoginModel(ILogger<LoginModel> logger, IConfiguration configuration)
         {
             _logger = logger;
+            _secretKey = configuration["AccessKey"];
         }
 
         public IActionResult OnGet()
@@ -43,13 +48,14 @@ namespace Bill_Right_New.Pages
         }
 
         /// <summary>
-        /// This is an exact, case-sensitive string match. A null or empty AccessKey never matches a
-        /// non-empty SecretKey.
+        /// This is an exact, case-sensitive match. A null or empty AccessKey never matches a
+        /// non-empty key, and nothing matches an empty key.
         /// </summary>
         public IActionResult OnPost()
         {
-            // Simple comparison (no hashing for simplicity)
-            if (AccessKey == SecretKey)
+            // The hashes are compared in fixed time, so the time taken tells nothing of the key.
+            if (!string.IsNullOrEmpty(_secretKey) && CryptographicOperations.FixedTimeEquals(
+                    SHA256.HashData(Encoding.UTF8.GetBytes(AccessKey ?? "")), SHA256.HashData(Encoding.UTF8.GetBytes(_secretKey))))
             {
                 _logger.LogInformation("User authenticated successfully");
                 

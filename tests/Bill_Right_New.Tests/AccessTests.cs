@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 
 namespace Bill_Right_New.Tests;
 
@@ -29,6 +31,25 @@ public class AccessTests
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("Invalid access key. Please try again.", await response.Content.ReadAsStringAsync());
         await AssertInvoicePagesClosed(client);
+    }
+
+    [Theory]
+    [InlineData("team-key", "YOUR_ACCESS_KEY", "team-key")]
+    [InlineData("", "", null)]
+    public async Task TheKeyIsTheAccessKeySetting(string setting, string refused, string? accepted)
+    {
+        using var factory = new AppFactory();
+        using var app = factory.WithWebHostBuilder(builder => builder.ConfigureAppConfiguration(config =>
+            config.AddInMemoryCollection(new Dictionary<string, string?> { ["AccessKey"] = setting })));
+        var client = app.CreateClient(new() { AllowAutoRedirect = false });
+
+        var refusal = await AppFactory.PostForm(client, "/Login", "/Login", ("AccessKey", refused));
+
+        Assert.Contains("Invalid access key. Please try again.", await refusal.Content.ReadAsStringAsync());
+        if (accepted != null)
+        {
+            Assert.Equal("/", (await AppFactory.PostForm(client, "/Login", "/Login", ("AccessKey", accepted))).Headers.Location?.OriginalString);
+        }
     }
 
     [Fact]
