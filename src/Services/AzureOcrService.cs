@@ -74,8 +74,8 @@ namespace Bill_Right_New.Services
                         // The separator is appended before the prefix test so that a sibling
                         // folder such as "wwwroot2" does not pass as inside the web root. With
                         // imageUrl "/../x.txt" the full path resolves beside wwwroot and the check
-                        // throws. That exception, like any other in this block, is caught below,
-                        // and the request then goes out with the sample URL.
+                        // throws. That exception, like any other in this block, is logged below
+                        // and rethrown, so no request goes out.
                         if (!fullPath.StartsWith(webRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                         {
                             var error = $"File path is outside the web root: {imageUrl}";
@@ -95,19 +95,14 @@ namespace Bill_Right_New.Services
                         }
 
                         var fileBytes = await File.ReadAllBytesAsync(fullPath);
-                        // An empty file is not sent as an empty base64 body; it takes the same
-                        // sample-URL fallback as a read failure.
+                        // An empty file is not sent as an empty base64 body; it fails like a read
+                        // failure.
                         if (fileBytes == null || fileBytes.Length == 0)
                         {
-                            _logger.LogWarning($"File exists but is empty, using fallback sample image");
-                            Console.WriteLine($"File exists but is empty, using fallback sample image");
-                            // Create a simple JSON payload with the sample image URL as fallback
-                            var fileContent = new
-                            {
-                                urlSource = $"https://raw.githubusercontent.com/Azure-Samples/cognitive-services-REST-api-samples/master/curl/form-recognizer/sample-invoice.pdf?t={DateTime.Now.Ticks}"
-                            };
-                            var json = JsonSerializer.Serialize(fileContent);
-                            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                            var error = $"File exists but is empty: {fullPath}";
+                            _logger.LogError(error);
+                            Console.WriteLine(error);
+                            throw new InvalidDataException(error);
                         }
                         else
                         {
@@ -127,18 +122,9 @@ namespace Bill_Right_New.Services
                     {
                         _logger.LogError(ex, "Error reading local file: {ErrorMessage}", ex.Message);
                         Console.WriteLine($"Error reading local file: {ex.Message}");
-
-                        // Instead of failing, use a sample image
-                        _logger.LogWarning($"Using fallback sample image due to file access error");
-                        Console.WriteLine($"Using fallback sample image due to file access error");
-
-                        // Create a simple JSON payload with the sample image URL as fallback
-                        var fileContent = new
-                        {
-                            urlSource = $"https://raw.githubusercontent.com/Azure-Samples/cognitive-services-REST-api-samples/master/curl/form-recognizer/sample-invoice.pdf?t={DateTime.Now.Ticks}"
-                        };
-                        var json = JsonSerializer.Serialize(fileContent);
-                        request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                        // The file that could not be read is the user's document, so nothing else
+                        // is analysed in its place.
+                        throw;
                     }
                 }
                 else if (imageUrl.StartsWith("http"))
@@ -199,8 +185,8 @@ namespace Bill_Right_New.Services
                 // Add a maximum retry count to prevent infinite loops
                 int retryCount = 0;
                 // Each poll is preceded by a one-second delay. The timeout check below fires only
-                // once retryCount reaches 31, so polling can run about 31 seconds plus request
-                // time.
+                // once retryCount reaches 31 with the analysis still running, so polling can run
+                // about 31 seconds plus request time.
                 const int maxRetries = 30; // 30 seconds max polling time
 
                 while (!isComplete)
@@ -213,11 +199,11 @@ namespace Bill_Right_New.Services
                     Console.WriteLine($"Polling for result (attempt {retryCount})");
 
                     // Get result
-                    var pollRequest = new HttpRequestMessage(HttpMethod.Get, operationLocation);
+                    using var pollRequest = new HttpRequestMessage(HttpMethod.Get, operationLocation);
                     // The poll URL needs the same subscription key as the analyze request.
                     pollRequest.Headers.Add("Ocp-Apim-Subscription-Key", apiKey);
 
-                    var pollResponse = await _httpClient.SendAsync(pollRequest);
+                    using var pollResponse = await _httpClient.SendAsync(pollRequest);
                     _logger.LogInformation($"Poll response status code: {pollResponse.StatusCode}");
                     Console.WriteLine($"Poll response status code: {pollResponse.StatusCode}");
 
@@ -237,6 +223,8 @@ namespace Bill_Right_New.Services
                     _logger.LogInformation($"Poll response: {json.Substring(0, Math.Min(100, json.Length))}...");
                     Console.WriteLine($"Poll response: {json.Substring(0, Math.Min(100, json.Length))}...");
 
+                    // The previous poll's document is released before it is replaced.
+                    result?.Dispose();
                     result = JsonDocument.Parse(json);
                     // GetProperty throws KeyNotFoundException if the body has no "status" member.
                     // The outer catch logs and rethrows it.
@@ -257,6 +245,7 @@ namespace Bill_Right_New.Services
                                 ? error.ToString()
                                 : "Unknown error";
 
+                            result.Dispose();
                             _logger.LogError($"OCR processing failed: {errorInfo}");
                             Console.WriteLine($"OCR processing failed: {errorInfo}");
                             throw new Exception($"OCR processing failed: {errorInfo}");
@@ -264,8 +253,9 @@ namespace Bill_Right_New.Services
                     }
 
                     // Check for timeout
-                    if (retryCount > maxRetries)
+                    if (!isComplete && retryCount > maxRetries)
                     {
+                        result.Dispose();
                         var error = "OCR processing timed out after 30 polling attempts";
                         _logger.LogError(error);
                         Console.WriteLine(error);
@@ -311,6 +301,8 @@ namespace Bill_Right_New.Services
                     }
                 }
 
+                // Every line has been read out of the result, so its document is released.
+                result.Dispose();
                 var extractedText = textBuilder.ToString();
                 _logger.LogInformation($"Text extraction complete. Extracted {extractedText.Length} characters");
                 Console.WriteLine($"Text extraction complete. Extracted {extractedText.Length} characters");

@@ -80,27 +80,29 @@ public class ServiceRulesTests
         Assert.Contains(app.Outside.Requests, r => r.StartsWith("POST http://vision.test/vision/v3.1/read/analyze") && r.Contains("\"url\":\"https://example.test/scan.png\""));
     }
 
-    [Theory]
-    [InlineData("/../outside.png", "\"urlSource\":\"https://raw.githubusercontent.com/")]
-    [InlineData("/uploads/missing.png", "\"urlSource\":\"https://raw.githubusercontent.com/")]
-    [InlineData("https://example.test/scan.pdf", "{\"urlSource\":\"https://example.test/scan.pdf\"}")]
-    public async Task DocumentAnalysisIsSentTheFileOrAUrl(string imageUrl, string sent)
+    [Fact]
+    public async Task DocumentAnalysisIsSentAUrl()
     {
         using var app = new AppFactory();
         app.Outside.Lines = new[] { "Total: $5.00" };
-        File.WriteAllText(Path.Combine(AppFactory.Root, "outside.png"), "not in the web root");
 
-        Assert.Equal("Total: $5.00" + Environment.NewLine, await app.Service<AzureOcrService>().ExtractTextFromImageAsync(imageUrl));
-        Assert.Contains(app.Outside.Requests, r => r.StartsWith("POST http://ocr.test/formrecognizer/documentModels/prebuilt-document:analyze") && r.Contains(sent));
+        Assert.Equal("Total: $5.00" + Environment.NewLine, await app.Service<AzureOcrService>().ExtractTextFromImageAsync("https://example.test/scan.pdf"));
+        Assert.Contains(app.Outside.Requests, r => r.StartsWith("POST http://ocr.test/formrecognizer/documentModels/prebuilt-document:analyze")
+            && r.Contains("{\"urlSource\":\"https://example.test/scan.pdf\"}"));
     }
 
     [Fact]
-    public async Task DocumentAnalysisRefusesOtherAddressesAndReportsAFailedRead()
+    public async Task DocumentAnalysisRefusesOtherAddressesAndUnreadableFilesAndReportsAFailedRead()
     {
         using var app = new AppFactory();
         var ocr = app.Service<AzureOcrService>();
+        File.WriteAllText(Path.Combine(AppFactory.Root, "outside.png"), "not in the web root");
+        File.WriteAllText(Path.Combine(AppFactory.Root, "wwwroot", "empty.png"), "");
 
         await Assert.ThrowsAsync<ArgumentException>(() => ocr.ExtractTextFromImageAsync("ftp://example.test/scan.pdf"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => ocr.ExtractTextFromImageAsync("/../outside.png"));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => ocr.ExtractTextFromImageAsync("/uploads/missing.png"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => ocr.ExtractTextFromImageAsync("/empty.png"));
         Assert.Empty(app.Outside.Requests);
 
         app.Outside.OcrStatus = "failed";
