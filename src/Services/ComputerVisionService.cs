@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
@@ -158,11 +160,11 @@ namespace Bill_Right_New.Services
                     _logger.LogInformation($"Polling for result (attempt {pollingAttempts})");
                     Console.WriteLine($"Polling for result (attempt {pollingAttempts})");
 
-                    var resultRequest = new HttpRequestMessage(HttpMethod.Get, operationLocation);
+                    using var resultRequest = new HttpRequestMessage(HttpMethod.Get, operationLocation);
                     // The operation URL needs the same subscription key as the submit call.
                     resultRequest.Headers.Add("Ocp-Apim-Subscription-Key", apiKey);
 
-                    var resultResponse = await _httpClient.SendAsync(resultRequest);
+                    using var resultResponse = await _httpClient.SendAsync(resultRequest);
                     _logger.LogInformation($"Poll response status code: {resultResponse.StatusCode}");
                     Console.WriteLine($"Poll response status code: {resultResponse.StatusCode}");
 
@@ -180,6 +182,8 @@ namespace Bill_Right_New.Services
                     _logger.LogInformation($"Poll response: {resultJson.Substring(0, Math.Min(100, resultJson.Length))}...");
                     Console.WriteLine($"Poll response: {resultJson.Substring(0, Math.Min(100, resultJson.Length))}...");
 
+                    // The previous poll's document is released before it is replaced.
+                    resultDocument?.Dispose();
                     resultDocument = JsonDocument.Parse(resultJson);
 
                     string status = resultDocument.RootElement.GetProperty("status").GetString();
@@ -198,6 +202,7 @@ namespace Bill_Right_New.Services
                                 ? errorElement.ToString()
                                 : "Unknown error";
 
+                            resultDocument.Dispose();
                             _logger.LogError($"Computer Vision processing failed: {error}");
                             Console.WriteLine($"Computer Vision processing failed: {error}");
                             throw new Exception($"Computer Vision processing failed: {error}");
@@ -208,6 +213,7 @@ namespace Bill_Right_New.Services
                         // If we've been polling for too long (e.g., 30 seconds), give up
                         if (pollingAttempts > 30)
                         {
+                            resultDocument.Dispose();
                             string timeoutMsg = "Computer Vision processing timed out after 30 polling attempts";
                             _logger.LogError(timeoutMsg);
                             Console.WriteLine(timeoutMsg);
@@ -274,8 +280,10 @@ namespace Bill_Right_New.Services
                                         // A line matches if "total" appears anywhere in it, even
                                         // inside a longer word, so the first matching line from
                                         // the top decides the value. Later lines are never
-                                        // compared.
-                                        if (text.Contains("total", StringComparison.OrdinalIgnoreCase) ||
+                                        // compared. A subtotal line is not the total and is
+                                        // passed over.
+                                        if ((text.Contains("total", StringComparison.OrdinalIgnoreCase) &&
+                                             !Regex.IsMatch(text, @"sub[\s-]?total", RegexOptions.IgnoreCase)) ||
                                             text.Contains("amount due", StringComparison.OrdinalIgnoreCase) ||
                                             text.Contains("amount payable", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -293,6 +301,8 @@ namespace Bill_Right_New.Services
                         }
                     }
                 }
+                // Every line has been read out of the result, so its document is released.
+                resultDocument.Dispose();
 
                 // If we still don't have company name, make an educated guess from the full text
                 if (!criticalFields.ContainsKey("company_name"))
@@ -376,9 +386,9 @@ namespace Bill_Right_New.Services
         /// Currency symbols are tried in the fixed order $, €, £, ¥. The first symbol found takes
         /// the digits, commas and dots that follow it, after trimming spaces, and returns them with
         /// the symbol. For example, "Total: $ 1,234.50 USD" gives "$1,234.50". With no symbol, the
-        /// first space-separated word containing a dot that parses as a decimal in the current
-        /// culture is returned with two places, so "12.5" becomes "12.50". Returns null when
-        /// neither matches.
+        /// first space-separated word containing a dot that parses as a decimal, the dot being the
+        /// decimal mark in any culture, is returned with two places, so "12.5" becomes "12.50".
+        /// Returns null when neither matches.
         /// </summary>
         private string ExtractAmount(string text)
         {
@@ -407,9 +417,9 @@ namespace Bill_Right_New.Services
             {
                 // Attached punctuation such as "12.50," makes the parse fail, so that word is
                 // skipped.
-                if (word.Contains('.') && decimal.TryParse(word, out decimal value))
+                if (word.Contains('.') && decimal.TryParse(word, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
                 {
-                    return value.ToString("0.00");
+                    return value.ToString("0.00", CultureInfo.InvariantCulture);
                 }
             }
 

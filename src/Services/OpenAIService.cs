@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -168,7 +169,7 @@ namespace Bill_Right_New.Services
                 Console.WriteLine($"Received response from OpenAI ({responseContent.Length} characters)");
                 
                 // Parse the OpenAI response to get the extracted JSON
-                var document = JsonDocument.Parse(responseContent);
+                using var document = JsonDocument.Parse(responseContent);
                 _logger.LogInformation("Parsed JSON response");
                 Console.WriteLine("Parsed JSON response");
                 
@@ -344,9 +345,9 @@ namespace Bill_Right_New.Services
                 else if (property.ValueKind == JsonValueKind.String)
                 {
                     string? strValue = property.GetString();
-                    // Parsing uses the current culture, so separators in a quoted amount are read
-                    // by the server's locale.
-                    return decimal.TryParse(strValue, out value);
+                    // A quoted amount is read like a JSON number, with the dot as its decimal mark
+                    // whatever the server's culture.
+                    return decimal.TryParse(strValue, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
                 }
             }
             

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Bill_Right_New.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -33,6 +34,8 @@ public class ServiceRulesTests
     public async Task ChatReplyIsReadFromTheJsonInsideItsProse()
     {
         using var app = new AppFactory();
+        // A server whose culture writes the decimal mark as a comma.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         app.Outside.ChatReply = """
             Here is the invoice: {"invoiceNumber": "A-7", "vendorName": "Blue Sky Co.", "vendorAddress": 12,
             "totalAmount": "12.50", "taxAmount": true, "invoiceDate": "2024-01-15", "dueDate": "soon",
@@ -65,12 +68,13 @@ public class ServiceRulesTests
 
     [Theory]
     [InlineData("Invoice no 5|2 Main Street|Blue Sky Co.|Amount due: $ 1,234.50 USD", "Blue Sky Co.", "$1,234.50")]
-    [InlineData("thanks for your order|ACME LTD|Subtotal 12.5|Total: $99.00", "ACME LTD", "12.50")]
+    [InlineData("thanks for your order|ACME LTD|Subtotal: $90.00|Total 99.5", "ACME LTD", "99.50")]
     [InlineData("thanks for your order|balance £7.25|see you soon", null, "£7.25")]
     [InlineData("paid in full, thank you", null, null)]
     public async Task ImageReadPicksCompanyNameAndTotal(string lines, string? company, string? total)
     {
         using var app = new AppFactory();
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         app.Outside.Lines = lines.Split('|');
 
         var fields = await app.Service<ComputerVisionService>().ExtractCriticalFieldsAsync("https://example.test/scan.png");
