@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Collections.Generic;
@@ -128,11 +129,17 @@ namespace Bill_Right_New.Services
                                 cvResults.TryGetValue("total_amount", out string totalAmount))
                             {
                                 // Strips common currency symbols and thousands separators before
-                                // parsing, e.g. "$1,234.50" becomes 1234.50. An unparseable value
-                                // leaves the total unchanged. Parsing uses the current culture, so
-                                // a comma used as a decimal mark would be removed and misread.
-                                if (decimal.TryParse(totalAmount.Replace("$", "").Replace("€", "").Replace("£", "")
-                                                              .Replace("¥", "").Replace(",", "").Trim(), out decimal parsedAmount))
+                                // parsing, e.g. "$1,234.50" becomes 1234.50. A comma after the last
+                                // dot and not followed by three digits is the decimal mark, so
+                                // "€1.234,50" becomes 1234.50 too. An unparseable value leaves the
+                                // total unchanged.
+                                string amountText = totalAmount.Replace("$", "").Replace("€", "").Replace("£", "")
+                                                              .Replace("¥", "").Trim();
+                                int lastComma = amountText.LastIndexOf(',');
+                                amountText = lastComma > amountText.LastIndexOf('.') && amountText.Length - lastComma - 1 != 3
+                                    ? amountText.Replace(".", "").Replace(",", ".")
+                                    : amountText.Replace(",", "");
+                                if (decimal.TryParse(amountText, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal parsedAmount))
                                 {
                                     invoice.TotalAmount = parsedAmount;
                                     _logger.LogInformation($"Applied total amount from Computer Vision: {parsedAmount}");

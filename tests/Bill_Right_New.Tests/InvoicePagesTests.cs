@@ -53,11 +53,13 @@ public class InvoicePagesTests
         }
     }
 
-    [Fact]
-    public async Task MissingVendorAndTotalComeFromTheImageRead()
+    [Theory]
+    [InlineData("Total due: $1,320.40")]
+    [InlineData("Total due: €1.320,40")]
+    public async Task MissingVendorAndTotalComeFromTheImageRead(string totalLine)
     {
         using var app = new AppFactory();
-        app.Outside.Lines = new[] { "NORTHWIND TRADING", "Total due: $1,320.40" };
+        app.Outside.Lines = new[] { "NORTHWIND TRADING", totalLine };
         app.Outside.ChatReply = """Sure: {"invoiceNumber": "NW-77", "invoiceDate": "2024-03-03"}""";
         var client = await app.LoggedIn();
 
