@@ -29,9 +29,8 @@ namespace Bill_Right_New.Services
             // If not found, try alternative formats
             if (string.IsNullOrEmpty(key))
             {
-                // The null coalescing here skips only null, so an empty first fallback is not
-                // passed over for the second. That empty value still ends in the exception below.
-                key = _configuration["AZURE_FORM_RECOGNIZER_KEY"] ?? _configuration["Azure:FormRecognizer:Key"];
+                // An empty first fallback is passed over for the second, like a missing one.
+                key = _configuration["AZURE_FORM_RECOGNIZER_KEY"] is { Length: > 0 } fallback ? fallback : _configuration["Azure:FormRecognizer:Key"];
             }
             
             if (string.IsNullOrEmpty(key))
@@ -53,7 +52,7 @@ namespace Bill_Right_New.Services
             // If not found, try alternative formats
             if (string.IsNullOrEmpty(endpoint))
             {
-                endpoint = _configuration["AZURE_FORM_RECOGNIZER_ENDPOINT"] ?? _configuration["Azure:FormRecognizer:Endpoint"];
+                endpoint = _configuration["AZURE_FORM_RECOGNIZER_ENDPOINT"] is { Length: > 0 } fallback ? fallback : _configuration["Azure:FormRecognizer:Endpoint"];
             }
             
             if (string.IsNullOrEmpty(endpoint))
@@ -73,7 +72,7 @@ namespace Bill_Right_New.Services
             // If not found, try alternative formats
             if (string.IsNullOrEmpty(key))
             {
-                key = _configuration["AZURE_COMPUTER_VISION_KEY"] ?? _configuration["Azure:ComputerVision:Key"];
+                key = _configuration["AZURE_COMPUTER_VISION_KEY"] is { Length: > 0 } fallback ? fallback : _configuration["Azure:ComputerVision:Key"];
             }
             
             if (string.IsNullOrEmpty(key))
@@ -93,7 +92,7 @@ namespace Bill_Right_New.Services
             // If not found, try alternative formats
             if (string.IsNullOrEmpty(endpoint))
             {
-                endpoint = _configuration["AZURE_COMPUTER_VISION_ENDPOINT"] ?? _configuration["Azure:ComputerVision:Endpoint"];
+                endpoint = _configuration["AZURE_COMPUTER_VISION_ENDPOINT"] is { Length: > 0 } fallback ? fallback : _configuration["Azure:ComputerVision:Endpoint"];
             }
             
             if (string.IsNullOrEmpty(endpoint))
@@ -116,7 +115,7 @@ namespace Bill_Right_New.Services
                 // OPENAI_API_KEY is a flat key, so it matches an environment variable of that name
                 // when environment variables are a configuration source; the colon forms match
                 // nested JSON sections.
-                key = _configuration["OPENAI_API_KEY"] ?? _configuration["OpenAI:ApiKey"];
+                key = _configuration["OPENAI_API_KEY"] is { Length: > 0 } fallback ? fallback : _configuration["OpenAI:ApiKey"];
             }
             
             if (string.IsNullOrEmpty(key))
@@ -140,7 +139,7 @@ namespace Bill_Right_New.Services
             // If not found, try alternative formats
             if (string.IsNullOrEmpty(endpoint))
             {
-                endpoint = _configuration["OPENAI_ENDPOINT"] ?? _configuration["OpenAI:Endpoint"];
+                endpoint = _configuration["OPENAI_ENDPOINT"] is { Length: > 0 } fallback ? fallback : _configuration["OpenAI:Endpoint"];
             }
 
             return string.IsNullOrEmpty(endpoint) ? "https://api.openai.com" : endpoint;
@@ -156,7 +155,7 @@ namespace Bill_Right_New.Services
             {
                 // The NEXT_PUBLIC_ name is tried before SUPABASE_URL, so when both are set the
                 // first one wins.
-                url = _configuration["NEXT_PUBLIC_SUPABASE_URL"] ?? _configuration["SUPABASE_URL"];
+                url = _configuration["NEXT_PUBLIC_SUPABASE_URL"] is { Length: > 0 } fallback ? fallback : _configuration["SUPABASE_URL"];
             }
             
             if (string.IsNullOrEmpty(url))
@@ -177,7 +176,7 @@ namespace Bill_Right_New.Services
             if (string.IsNullOrEmpty(key))
             {
                 // The anon key name is preferred over SUPABASE_KEY when both are present.
-                key = _configuration["NEXT_PUBLIC_SUPABASE_ANON_KEY"] ?? _configuration["SUPABASE_KEY"];
+                key = _configuration["NEXT_PUBLIC_SUPABASE_ANON_KEY"] is { Length: > 0 } fallback ? fallback : _configuration["SUPABASE_KEY"];
             }
             
             if (string.IsNullOrEmpty(key))

@@ -127,8 +127,7 @@ public class ServiceRulesTests
         Assert.Equal("public", Secrets(("NEXT_PUBLIC_SUPABASE_URL", "public"), ("SUPABASE_URL", "plain")).GetSupabaseUrl());
         Assert.Equal("https://api.openai.com", Secrets().GetOpenAIEndpoint());
         Assert.Equal("http://local", Secrets(("OPENAI_ENDPOINT", "http://local")).GetOpenAIEndpoint());
-        // An empty first fallback is not passed over for the second.
-        Assert.Throws<ApplicationException>(() => Secrets(("OPENAI_API_KEY", ""), ("OpenAI:ApiKey", "nested")).GetOpenAIApiKey());
+        Assert.Equal("nested", Secrets(("OPENAI_API_KEY", ""), ("OpenAI:ApiKey", "nested")).GetOpenAIApiKey());
         Assert.Throws<ApplicationException>(() => Secrets().GetSupabaseKey());
     }
 
