@@ -6,8 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 
-// The app writes its debug logs under names made of the time to the second, so the tests run one
-// at a time.
+// The tests look for the logs that the app has just written, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Bill_Right_New.Tests;

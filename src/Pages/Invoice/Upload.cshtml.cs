@@ -53,7 +53,8 @@ namespace Bill_Right_New.Pages.Invoice
             // Set up debug output file
             var logDir = Path.Combine(_env.ContentRootPath, "logs");
             Directory.CreateDirectory(logDir);
-            var debugFile = Path.Combine(logDir, $"debug_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+            // The time names the file; the suffix keeps two uploads in the same second apart.
+            var debugFile = Path.Combine(logDir, $"debug_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.log");
             
             using (var sw = new StreamWriter(debugFile))
             {
@@ -74,7 +75,7 @@ namespace Bill_Right_New.Pages.Invoice
                 _logger.LogInformation($"Processing invoice file: {invoiceFile.FileName}");
                 
                 // Save the file for debugging
-                    var debugFilename = $"debug_{DateTime.Now:yyyyMMdd_HHmmss}{Path.GetExtension(invoiceFile.FileName)}";
+                    var debugFilename = $"debug_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}{Path.GetExtension(invoiceFile.FileName)}";
                     var uploadsDir = Path.Combine(_env.ContentRootPath, "uploads");
                     Directory.CreateDirectory(uploadsDir);
                     var debugFilePath = Path.Combine(uploadsDir, debugFilename);
@@ -144,7 +145,7 @@ namespace Bill_Right_New.Pages.Invoice
                 // Also write to a log file
                 var logDir = Path.Combine(_env.ContentRootPath, "logs");
                 Directory.CreateDirectory(logDir);
-                var logFile = Path.Combine(logDir, $"supabase_test_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+                var logFile = Path.Combine(logDir, $"supabase_test_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.log");
                 
                 using (var writer = new StreamWriter(logFile))
                 {
