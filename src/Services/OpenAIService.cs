@@ -224,46 +224,46 @@ namespace Bill_Right_New.Services
                     };
                     
                     // Manually deserialize the JSON into our Invoice model
-                    using var document0 = JsonDocument.Parse(jsonContent);
+                    using var invoiceDocument = JsonDocument.Parse(jsonContent);
                     var invoice = new Invoice
                     {
-                        InvoiceNumber = GetStringProperty(document0.RootElement, "invoiceNumber"),
-                        VendorName = GetStringProperty(document0.RootElement, "vendorName"),
-                        VendorAddress = GetStringProperty(document0.RootElement, "vendorAddress"),
-                        BillingAddress = GetStringProperty(document0.RootElement, "billingAddress"),
-                        Currency = GetStringProperty(document0.RootElement, "currency") ?? "USD",
+                        InvoiceNumber = GetStringProperty(invoiceDocument.RootElement, "invoiceNumber"),
+                        VendorName = GetStringProperty(invoiceDocument.RootElement, "vendorName"),
+                        VendorAddress = GetStringProperty(invoiceDocument.RootElement, "vendorAddress"),
+                        BillingAddress = GetStringProperty(invoiceDocument.RootElement, "billingAddress"),
+                        Currency = GetStringProperty(invoiceDocument.RootElement, "currency") ?? "USD",
                         Items = new List<InvoiceItem>()
                     };
                     
                     // Parse dates
-                    if (TryParseDate(GetStringProperty(document0.RootElement, "invoiceDate"), out DateTime invoiceDate))
+                    if (TryParseDate(GetStringProperty(invoiceDocument.RootElement, "invoiceDate"), out DateTime invoiceDate))
                     {
                         invoice.InvoiceDate = invoiceDate;
                     }
                     
-                    if (TryParseDate(GetStringProperty(document0.RootElement, "dueDate"), out DateTime dueDate))
+                    if (TryParseDate(GetStringProperty(invoiceDocument.RootElement, "dueDate"), out DateTime dueDate))
                     {
                         invoice.DueDate = dueDate;
                     }
                     
                     // Parse numeric values
-                    if (TryGetDecimalProperty(document0.RootElement, "subTotal", out decimal subTotal))
+                    if (TryGetDecimalProperty(invoiceDocument.RootElement, "subTotal", out decimal subTotal))
                     {
                         invoice.SubTotal = subTotal;
                     }
                     
-                    if (TryGetDecimalProperty(document0.RootElement, "taxAmount", out decimal taxAmount))
+                    if (TryGetDecimalProperty(invoiceDocument.RootElement, "taxAmount", out decimal taxAmount))
                     {
                         invoice.TaxAmount = taxAmount;
                     }
                     
-                    if (TryGetDecimalProperty(document0.RootElement, "totalAmount", out decimal totalAmount))
+                    if (TryGetDecimalProperty(invoiceDocument.RootElement, "totalAmount", out decimal totalAmount))
                     {
                         invoice.TotalAmount = totalAmount;
                     }
                     
                     // Parse line items
-                    if (document0.RootElement.TryGetProperty("items", out var itemsElement) && 
+                    if (invoiceDocument.RootElement.TryGetProperty("items", out var itemsElement) && 
                         itemsElement.ValueKind == JsonValueKind.Array)
                     {
                         foreach (var item in itemsElement.EnumerateArray())
